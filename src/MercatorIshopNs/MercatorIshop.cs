@@ -116,6 +116,10 @@ namespace MercatorIshopNs
             {
                 S = Type.GetTypeFromProgID(MercatorIshopExe + ".MercatorIshop");
             }
+            catch (NotImplementedException)
+            {
+                S = Type.GetType(MercatorIshopExe + ".MercatorIshop, " + MercatorIshopExe);
+            }
             catch (Exception ee)
             {
                 return "ProgID " + MercatorIshopExe + ".MercatorIshop not found !<br />" + ee.Message;

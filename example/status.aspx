@@ -1,0 +1,2 @@
+<%@ Page Language="C#" %>
+<%= MercatorIshopNs.MercatorIshop._Status() %>
