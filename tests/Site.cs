@@ -11,7 +11,7 @@ namespace MercatorIshopAspx.Tests
 {
     /// <summary>
     /// A site made of example/bin/ and the pages of tests/site/, served by example/serve on a free port,
-    /// and called over HTTP as a browser would. The stand-in server reads NOM_UTIL and REP_DATA.
+    /// and called over HTTP as a browser would. The stand-in server reads NOM_UTIL, REP_DATA and M_VERSION.
     /// </summary>
     public sealed class Site : IDisposable
     {
@@ -24,7 +24,8 @@ namespace MercatorIshopAspx.Tests
         /// </summary>
         public string IniPath => Folder + "/bin\\MercatorIshopAspx.ini";
         private readonly Process serve;
-        private readonly HttpClient http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        // No session cookie: ASP.NET runs the requests of one session one at a time
+        private readonly HttpClient http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false });
 
         public Site()
         {
@@ -44,6 +45,8 @@ namespace MercatorIshopAspx.Tests
             ProcessStartInfo start = new ProcessStartInfo(Path.Combine(root, "example", "serve"), $"{port} {Folder}");
             start.Environment["NOM_UTIL"] = Licensee;
             start.Environment["REP_DATA"] = DataFile;
+            start.Environment["M_VERSION"] = "7.30";
+            start.Environment["MONO_THREADS_PER_CPU"] = "50";   // serves many requests at once, as a busy site does
             serve = Process.Start(start);
 
             // The first request compiles the page

@@ -3,6 +3,8 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Data.Sqlite;
 using Xunit;
 
@@ -73,9 +75,15 @@ namespace MercatorIshopAspx.Tests
             site.Ini("[MercatorIshopAspx]", "exe=MercatorIshop", Unlicensed);
             Assert.Equal("Ini file is corrupted !", site.Call("page"));
             Assert.Equal("Ini file is corrupted !", site.Call("additem", more: "&item=1"));
+            // Concurrent page calls never share or lose an instance of the pool
+            string[] answers = new string[400];
+            ThreadPool.SetMinThreads(16, 16);
+            Parallel.For(0, answers.Length, new ParallelOptions { MaxDegreeOfParallelism = 16 }, n => answers[n] = site.Call("page"));
+            Assert.All(answers, answer => Assert.Equal("Ini file is corrupted !", answer));
             string status = site.Call("status");
             Assert.Contains("Licence = " + Site.Licensee + "<br />", status);
             Assert.Contains("WaitForInstance (ms) = 750<br />", status);
+            Assert.DoesNotContain("<tr>", status);   // each refused instance has left the pool
         }
 
         [Fact]

@@ -130,7 +130,7 @@ namespace MercatorIshopNs
             if (i == -9) //pas d'instance disponible
             {
                 //Création d'une instance
-                i = Instances.Count;
+                i = System.Threading.Interlocked.Increment(ref Instances.LastInstanceNum);
                 try
                 {
                     Instances.Add(new MercatorIshopPoolNs.IshopInstance(i, MercatorIshopExe));
@@ -331,7 +331,7 @@ namespace MercatorIshopNs
             try
             {
                 if (Instances[i] == null) return;
-                Instances.RemoveAt(i);
+                Instances.Remove(Instances[i]);
             }
             catch
             {
@@ -442,6 +442,7 @@ namespace MercatorIshopNs
                 S += "\t<th style=\"font-family: Helvetica, Verdana, Arial, sans-serif; font-size: 12px; text-align:center; background-color:#dddddd; font-weight:bold;\">Last Hit</th>\r\n";
                 S += "\t<th style=\"font-family: Helvetica, Verdana, Arial, sans-serif; font-size: 12px; text-align:center; background-color:#dddddd; font-weight:bold;\">Is Busy</th>\r\n";
                 S += "\t<th style=\"font-family: Helvetica, Verdana, Arial, sans-serif; font-size: 12px; text-align:center; background-color:#dddddd; font-weight:bold;\">Process ID</th>\r\n";
+              lock (Instances)
               foreach (IshopInstance inst in Instances)
                 {
                     S += "<tr>\r\n";
@@ -1417,7 +1418,7 @@ namespace MercatorIshopNs
             retVal.isOk = false;
 
 
-            if (!((MVersion >= 730) || !(MVersion < 0)))
+            if (!((MVersion >= 730) && !(MVersion < 0)))
             {
                 retVal.lastError_F = string.Format("Version minimum : 7.3 ! ({0})", MVersion.ToString());
                 retVal.lastError_N = string.Format("Minimum versie : 7.3 ! ({0})", MVersion.ToString());
@@ -1513,7 +1514,7 @@ namespace MercatorIshopNs
         /// <param name="Module">x(3) like 'ORD', 'FAC', etc...</param>
         public static string ListAllReports(string IdUser, string Module)
         {
-            if (!((MVersion >= 730) || !(MVersion < 0)))
+            if (!((MVersion >= 730) && !(MVersion < 0)))
                 return string.Format("Minimum version : 7.3 ! ({0})", MVersion.ToString());
 
 
@@ -1528,7 +1529,7 @@ namespace MercatorIshopNs
         /// <param name="IdDoc">Id of invoice</param>
         public static string ReportingsContants1(string Langue, string IdDoc)
         {
-            if (!((MVersion >= 730) || !(MVersion < 0)))
+            if (!((MVersion >= 730) && !(MVersion < 0)))
                 return string.Format("Minimum version : 7.3 ! ({0})", MVersion.ToString());
 
             return _EvalString(string.Format("docum_constants_1('{0}','{1}')", NoQuote(Langue), NoQuote(IdDoc)));
@@ -1541,7 +1542,7 @@ namespace MercatorIshopNs
         /// <param name="Sql">Sql request</param>
         public static string ReportingsContants2(string Langue, string Sql)
         {
-            if (!((MVersion >= 730) || !(MVersion < 0)))
+            if (!((MVersion >= 730) && !(MVersion < 0)))
                 return string.Format("Minimum version : 7.3 ! ({0})", MVersion.ToString());
 
             string tmpSql = Api.TmpFilename();
@@ -1557,7 +1558,7 @@ namespace MercatorIshopNs
         /// <param name="IdDoc">Id of invoice</param>
         public static string RunReport(string IdUser, string Sql, string IdDoc)
         {
-            if (!((MVersion >= 730) || !(MVersion < 0)))
+            if (!((MVersion >= 730) && !(MVersion < 0)))
                 return string.Format("Minimum version : 7.3 ! ({0})", MVersion.ToString());
 
             string Q="";

@@ -60,6 +60,7 @@ namespace MercatorIshopPoolNs
 					Ishop=null;
 				} catch (Exception e) {
 					s=s+"\r\n\n"+e.Message;
+					System.Diagnostics.Trace.TraceError(s);
 				}
 			} else {
 					string s="Intance #"+InstanceNum+" of static class "+MercatorIshopExe+" is released, but Ishop was null !";
@@ -70,15 +71,32 @@ namespace MercatorIshopPoolNs
 
 	//	CLASS CONTAINS COLLECTION OF ALL OBJECTS OF CLASS IshopInstance
     internal class IshopInstances : CollectionBase {
+		// NUMBER OF THE LAST INSTANCE CREATED: A NUMBER IS NEVER GIVEN TWICE
+		internal int LastInstanceNum=-1;
+
 		// ADD an INSTANCE
 		internal virtual void Add(IshopInstance NewInstance) {
-			List.Add(NewInstance);
+			lock (this) {
+				List.Add(NewInstance);
+			}
 		}
 
-		// GET an INSTANCE
+		// REMOVE an INSTANCE; the others keep their numbers
+		internal virtual void Remove(IshopInstance OldInstance) {
+			lock (this) {
+				List.Remove(OldInstance);
+			}
+		}
+
+		// GET an INSTANCE by its InstanceNum, null when it is not in the collection
 		internal virtual IshopInstance this[int Index] {
 			get{
-				return (IshopInstance)List[Index];
+				lock (this) {
+					foreach(IshopInstance item in this) {
+						if (item.InstanceNum==Index) return item;
+					}
+				}
+				return null;
 			}
 		}
 		/// <summary>
@@ -86,31 +104,37 @@ namespace MercatorIshopPoolNs
 		/// its release call.
 		/// </summary>
 		internal virtual void Clear() {
-			foreach(IshopInstance item in this) {
-				item.Release();
-			}
+			lock (this) {
+				foreach(IshopInstance item in this) {
+					item.Release();
+				}
 
-			base.Clear();
+				base.Clear();
+			}
 		}
 
 		internal int getNextInstance(int WaitForInstance) {
 				
 				// Waits for next available instance. Max WaitForInstance 
-				foreach(IshopInstance item in this) {
-					// The check and the set are not locked, so two requests can take the same
-					// instance.
-					if (item.isIshopBusy==false) {
-						item.isIshopBusy=true;
-						return item.InstanceNum;
+				lock (this) {
+					foreach(IshopInstance item in this) {
+						// The check and the set are locked, so two requests never take the same
+						// instance.
+						if (item.isIshopBusy==false) {
+							item.isIshopBusy=true;
+							return item.InstanceNum;
+						}
 					}
 				}
 				if (Count>0) {
 					// Waits only once; with an empty pool it returns at once.
 					System.Threading.Thread.Sleep(WaitForInstance);
-					foreach(IshopInstance item in this) {
-						if (item.isIshopBusy==false) {
-							item.isIshopBusy=true;
-							return item.InstanceNum;
+					lock (this) {
+						foreach(IshopInstance item in this) {
+							if (item.isIshopBusy==false) {
+								item.isIshopBusy=true;
+								return item.InstanceNum;
+							}
 						}
 					}
 				}
