@@ -89,11 +89,11 @@ namespace MercatorIshopPoolNs
 		}
 
 		// GET an INSTANCE by its InstanceNum, null when it is not in the collection
-		internal virtual IshopInstance this[int Index] {
+		internal virtual IshopInstance this[int InstanceNum] {
 			get{
 				lock (this) {
 					foreach(IshopInstance item in this) {
-						if (item.InstanceNum==Index) return item;
+						if (item.InstanceNum==InstanceNum) return item;
 					}
 				}
 				return null;
