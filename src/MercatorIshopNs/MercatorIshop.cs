@@ -1340,9 +1340,7 @@ namespace MercatorIshopNs
             param = param.Replace("\n", " ");
             param = param.Replace(" ", "%20");
             Q += cmd + "=" + param;
-            TunnelIshop P;
-            P = CallToTunnel("nothing", Q);
-            return P;
+            return CallToTunnel("nothing", Q);
         }
 
         /// <summary>
